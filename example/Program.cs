@@ -4,7 +4,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using AugaJpnPatch;
+using Auga;
 using TMPro;
 using UnityEngine;
 using Object = UnityEngine.Object;
@@ -63,6 +63,9 @@ namespace AugaJpnPatch.Example
                         label.overflowMode = TextOverflowModes.Ellipsis;
                     }
                     label.text = assignment[1];
+                    break;
+                case "widget":
+                    AugaSettingsBuilder.CreateWidget(Walk(assignment[0], true), assignment[1]);
                     break;
                 case "rect":
                     string[] fields = rest.Split(' ');
