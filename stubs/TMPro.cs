@@ -50,7 +50,6 @@ namespace TMPro
     {
         private string _text;
         private string _builtText;
-        private bool _dirty;
 
         public TMP_FontAsset font = TMP_Settings.defaultFontAsset;
         public float fontSize = 36f;
@@ -69,19 +68,19 @@ namespace TMPro
             set => _text = value;
         }
 
-        internal bool NeedsRebuild => _dirty || _text != _builtText;
+        internal bool NeedsRebuild => _text != _builtText;
 
-        public void SetVerticesDirty() => _dirty = true;
+        // Nothing is rendered here, so there are no vertices, layout or material to refresh.
+        public void SetVerticesDirty() { }
 
-        public void SetLayoutDirty() => _dirty = true;
+        public void SetLayoutDirty() { }
 
-        public void SetMaterialDirty() => _dirty = true;
+        public void SetMaterialDirty() { }
 
         public void ForceMeshUpdate() => GenerateTextMesh();
 
         protected virtual void GenerateTextMesh()
         {
-            _dirty = false;
             if (_text == _builtText)
                 return;
             _builtText = _text;
