@@ -1,6 +1,7 @@
 // The host's part: loads the plug-in as BepInEx's loader does, builds the UI out of the stand-ins
 // from a scene script, runs frames and prints the labels. One command a line; '#' starts a comment.
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -107,7 +108,7 @@ namespace AugaJpnPatch.Example
             foreach (string part in path.Split('/'))
             {
                 Transform next = current == null
-                    ? Resources.FindObjectsOfTypeAll<Transform>().FirstOrDefault(t => t.parent == null && t.name == part)
+                    ? Roots().FirstOrDefault(root => root.name == part)
                     : current.Find(part);
                 if (next == null && make)
                 {
@@ -121,11 +122,14 @@ namespace AugaJpnPatch.Example
             return current;
         }
 
+        private static IEnumerable<Transform> Roots() =>
+            Resources.FindObjectsOfTypeAll<Transform>().Where(t => t.parent == null);
+
         /// <summary>One line a live label, in hierarchy order.</summary>
         public static void Print()
         {
             Console.WriteLine("--");
-            foreach (Transform root in Resources.FindObjectsOfTypeAll<Transform>().Where(t => t.parent == null))
+            foreach (Transform root in Roots())
             {
                 foreach (TMP_Text label in root.GetComponentsInChildren<TMP_Text>(true))
                 {

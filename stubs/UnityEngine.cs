@@ -179,8 +179,11 @@ namespace UnityEngine
 
         public IEnumerator GetEnumerator() => _children.ToList().GetEnumerator();
 
-        public Vector3 InverseTransformPoint(Vector3 point) =>
-            new Vector3(point.x - position.x, point.y - position.y, point.z - position.z);
+        public Vector3 InverseTransformPoint(Vector3 point)
+        {
+            Vector3 origin = position;
+            return new Vector3(point.x - origin.x, point.y - origin.y, point.z - origin.z);
+        }
     }
 
     public sealed class RectTransform : Transform
