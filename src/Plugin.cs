@@ -81,24 +81,24 @@ namespace AugaJpnPatch
             {
                 // Only one of KeyboardMouse, Graphics or Gameplay is tracked, checked in that
                 // order. It is null while none of them is active.
-                var keyboard = root.Find("panel/Tabs/KeyboardMouse");
-                if (keyboard == null || !keyboard.gameObject.activeInHierarchy)
+                var page = root.Find("panel/Tabs/KeyboardMouse");
+                if (page == null || !page.gameObject.activeInHierarchy)
                 {
-                    var graphics = root.Find("panel/Tabs/Graphics");
-                    if (graphics == null || !graphics.gameObject.activeInHierarchy)
-                        graphics = root.Find("panel/Tabs/Gameplay");
-                    keyboard = graphics;
+                    var otherPage = root.Find("panel/Tabs/Graphics");
+                    if (otherPage == null || !otherPage.gameObject.activeInHierarchy)
+                        otherPage = root.Find("panel/Tabs/Gameplay");
+                    page = otherPage;
                 }
-                if (keyboard == null || !keyboard.gameObject.activeInHierarchy)
-                    keyboard = null;
+                if (page == null || !page.gameObject.activeInHierarchy)
+                    page = null;
 
                 // The settings fixes run only when the visible page changes, including on the
                 // first frame it appears. The half-second scan in Update covers the remaining
                 // cases.
-                if (keyboard == _lastActiveSettingsPage)
+                if (page == _lastActiveSettingsPage)
                     return;
-                _lastActiveSettingsPage = keyboard;
-                if (keyboard == null)
+                _lastActiveSettingsPage = page;
+                if (page == null)
                     return;
 
                 FixKeyboardSettings(root);
@@ -283,12 +283,12 @@ namespace AugaJpnPatch
                 {
                     // If the player name had been switched to the Japanese font earlier, its
                     // recorded font is put back and the entry dropped.
-                    int id0 = text.GetInstanceID();
-                    if (_changed.TryGetValue(id0, out var restore))
+                    int id = text.GetInstanceID();
+                    if (_changed.TryGetValue(id, out var restore))
                     {
                         if (restore.Font != null)
                             text.font = restore.Font;
-                        _changed.Remove(id0);
+                        _changed.Remove(id);
                     }
                     return;
                 }
@@ -340,14 +340,14 @@ namespace AugaJpnPatch
         {
             if (text.gameObject.name != "Content")
                 return false;
-            Transform parent = text.transform;
-            if (parent.parent == null || parent.parent.name != "biome")
+            Transform current = text.transform;
+            if (current.parent == null || current.parent.name != "biome")
                 return false;
-            parent = parent.parent;
-            if (parent.parent == null || parent.parent.name != "small")
+            current = current.parent;
+            if (current.parent == null || current.parent.name != "small")
                 return false;
-            parent = parent.parent;
-            return parent.parent != null && parent.parent.name == "MiniMap";
+            current = current.parent;
+            return current.parent != null && current.parent.name == "MiniMap";
         }
 
         /// <summary>
@@ -575,10 +575,10 @@ namespace AugaJpnPatch
             if (text.gameObject.name != "modifiers")
                 return;
 
-            Transform wrapped = text.transform.parent;
+            Transform row = text.transform.parent;
             if (
-                wrapped == null
-                || !wrapped.name.StartsWith(
+                row == null
+                || !row.name.StartsWith(
                     "WorldListElement",
                     StringComparison.Ordinal
                 )
