@@ -734,8 +734,6 @@ namespace AugaJpnPatch
             var root = _settingsRoot;
             if (root == null)
             {
-                if (_settingsRoot != null)
-                    _settingsRoot = null;
                 ResetBackupState();
                 return;
             }
@@ -845,7 +843,6 @@ namespace AugaJpnPatch
                 || targetRect.rect.width > 600f
             )
                 return;
-
 
             var autoCorners = new Vector3[4];
             var targetCorners = new Vector3[4];
