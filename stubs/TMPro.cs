@@ -81,7 +81,7 @@ namespace TMPro
 
         protected virtual void GenerateTextMesh()
         {
-            if (_text == _builtText)
+            if (!NeedsRebuild)
                 return;
             _builtText = _text;
             TMPro_EventManager.TEXT_CHANGED_EVENT.Call(this);
